@@ -31,7 +31,7 @@ namespace EvriTix.Bubble
 
         private readonly Prefs prefs;
         private readonly WebView2 web = new WebView2();
-        private string mode = "bubble";             // "bubble" | "panel"
+        private string mode = "bubble";             // "bubble" | "tucked" | "panel"
         private Size bubbleDip = new Size(340, 84);
         private int aboveDip;                       // top strip excluded from the shown rect
         private int[][] shapeDip;                   // the bubble's parts, [x, y, w, h, r] in dip
@@ -466,13 +466,12 @@ namespace EvriTix.Bubble
 
         public void SetMode(string m, bool grow)
         {
-            // Decided before "tucked" is folded into "bubble", and only when a bubble rect exists
-            // to grow from; a panel opened before any bubble layout appears at full size at once.
+            // Only when a bubble rect exists to grow from; a panel opened before any bubble layout
+            // appears at full size at once.
             growNext = grow && m == "panel" && mode != "panel" && !bubbleAt.IsEmpty;
-            // Because "tucked" becomes "bubble" here, mode never holds "tucked", so the tucked
-            // branches below and in ApplyGeometry never run and Tucked is always saved false.
-            if (m == "tucked") m = "bubble";        // a tuck is a bubble
-            if (m != "bubble" && m != "panel") return;
+            // A tuck is a bubble docked to the edge: it stays a mode of its own, and counts as a
+            // bubble wherever the code asks for "not the panel".
+            if (m != "bubble" && m != "panel" && m != "tucked") return;
             // Only a real change of mode resets the page-reported size and shape; asking for the
             // current mode again keeps them.
             if (m != mode)
@@ -885,11 +884,19 @@ namespace EvriTix.Bubble
             PostMode();
         }
 
+#if !MONO
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
             ApplyGeometry();
         }
+#else
+        // Mono's Windows Forms has no per-monitor DPI: the screen's DPI stands for the form's.
+        private new int DeviceDpi
+        {
+            get { using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) return (int)g.DpiX; }
+        }
+#endif
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
