@@ -48,8 +48,9 @@ namespace EvriTix.Bubble
             int dpi = Dpi.At(at, 96);
             float k = dpi / 96f;
             Icon = Tray.ForWindow(dpi);
-            // 1280 x 860 dip fits the app's pages; a smaller screen gets what it has.
-            Size s = new Size(Math.Min((int)(1280 * k), wa.Width), Math.Min((int)(860 * k), wa.Height));
+            // 1280 x 860 dip fits the app's pages; a smaller screen gets most of itself, with room
+            // left to offset a window opened behind another.
+            Size s = new Size(Math.Min((int)(1280 * k), wa.Width * 9 / 10), Math.Min((int)(860 * k), wa.Height * 9 / 10));
             Point l = after != null ? new Point(after.Left + (int)(32 * k), after.Top + (int)(32 * k))
                 : new Point(wa.Left + (wa.Width - s.Width) / 2, wa.Top + (wa.Height - s.Height) / 2);
             Bounds = new Rectangle(Math.Max(wa.Left, Math.Min(l.X, wa.Right - s.Width)),

@@ -16,13 +16,6 @@ namespace EvriTix.Bubble
             if (Has(args, "--update") || Has(args, "--ping") || Has(args, "--relaunch") || Has(args, "--allow-update-now") || Has(args, "--finish"))
                 return Updater.Run();
 
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
-            // Every unhandled exception is recorded as a crash, and the app reopens once.
-            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-            Application.ThreadException += (s, e) => Keep.Crashed(e.Exception);
-            AppDomain.CurrentDomain.UnhandledException += (s, e) => Keep.Crashed(e.ExceptionObject as Exception);
-
             bool background = Has(args, "--background"), restart = Has(args, "--restart");
             int w = Array.IndexOf(args, "--window");
             string ask = null;
@@ -33,6 +26,13 @@ namespace EvriTix.Bubble
             // A restart never hands its request to the copy that is closing.
             if (!restart && SingleInstance.Send(background ? "" : request)) return 0;
             if (request == "quit") return 0;
+
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            // Every unhandled exception is recorded as a crash, and the app reopens once.
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+            Application.ThreadException += (s, e) => Keep.Crashed(e.Exception);
+            AppDomain.CurrentDomain.UnhandledException += (s, e) => Keep.Crashed(e.ExceptionObject as Exception);
 
             using (Mutex running = new Mutex(false, @"Local\EvriTixApp"))
             {

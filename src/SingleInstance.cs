@@ -43,16 +43,26 @@ namespace EvriTix.Bubble
         // True when a running copy took the request within about a second.
         public static bool Send(string what)
         {
-            try
+            // The running copy's pipe is away for a moment between two requests, so a refused
+            // connection is tried again until the second is up.
+            DateTime end = DateTime.UtcNow.AddSeconds(1);
+            while (true)
             {
-                using (NamedPipeClientStream c = new NamedPipeClientStream(".", PipeName, PipeDirection.Out))
+                try
                 {
-                    c.Connect(1000);
-                    using (StreamWriter w = new StreamWriter(c)) w.Write(what ?? "");
-                    return true;
+                    using (NamedPipeClientStream c = new NamedPipeClientStream(".", PipeName, PipeDirection.Out))
+                    {
+                        c.Connect(Math.Max(1, (int)(end - DateTime.UtcNow).TotalMilliseconds));
+                        using (StreamWriter w = new StreamWriter(c)) w.Write(what ?? "");
+                        return true;
+                    }
+                }
+                catch
+                {
+                    if (DateTime.UtcNow >= end) return false;
+                    Thread.Sleep(50);
                 }
             }
-            catch { return false; }
         }
     }
 }

@@ -70,25 +70,15 @@ namespace EvriTix.Bubble
         [DllImport("user32.dll")]
         static extern bool DestroyIcon(IntPtr h);
 
-        // Only SetOverlayIcon is called; the slots before it hold the vtable's order.
+        // HrInit and SetOverlayIcon are called; the methods between them only hold their vtable
+        // slots, so they are declared without parameters.
         [ComImport, Guid("ea1afb91-9e28-4b86-90e9-9e9f8a5eefaf"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         interface ITaskbarList3
         {
             void HrInit();
-            void AddTab(IntPtr h);
-            void DeleteTab(IntPtr h);
-            void ActivateTab(IntPtr h);
-            void SetActiveAlt(IntPtr h);
-            void MarkFullscreenWindow(IntPtr h, bool full);
-            void SetProgressValue(IntPtr h, ulong done, ulong total);
-            void SetProgressState(IntPtr h, int state);
-            void RegisterTab(IntPtr tab, IntPtr main);
-            void UnregisterTab(IntPtr tab);
-            void SetTabOrder(IntPtr tab, IntPtr before);
-            void SetTabActive(IntPtr tab, IntPtr main, int reserved);
-            void ThumbBarAddButtons(IntPtr h, uint count, IntPtr buttons);
-            void ThumbBarUpdateButtons(IntPtr h, uint count, IntPtr buttons);
-            void ThumbBarSetImageList(IntPtr h, IntPtr images);
+            void AddTab(); void DeleteTab(); void ActivateTab(); void SetActiveAlt(); void MarkFullscreenWindow();
+            void SetProgressValue(); void SetProgressState(); void RegisterTab(); void UnregisterTab(); void SetTabOrder();
+            void SetTabActive(); void ThumbBarAddButtons(); void ThumbBarUpdateButtons(); void ThumbBarSetImageList();
             void SetOverlayIcon(IntPtr h, IntPtr icon, [MarshalAs(UnmanagedType.LPWStr)] string description);
         }
     }
