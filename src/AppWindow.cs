@@ -124,11 +124,14 @@ namespace EvriTix.Bubble
             };
             cwv.NavigationStarting += (s, e) =>
             {
+                if (PathOf(e.Uri) == null)
+                {
+                    e.Cancel = true;            // anything off the server opens in the browser
+                    BubbleForm.OpenExternal(e.Uri);
+                    return;
+                }
                 // Each page says ready again; until then posts are dropped.
                 ready = false;
-                if (PathOf(e.Uri) != null) return;
-                e.Cancel = true;            // anything off the server opens in the browser
-                BubbleForm.OpenExternal(e.Uri);
             };
             cwv.SourceChanged += (s, e) =>
             {

@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
@@ -9,14 +8,6 @@ namespace EvriTix.Bubble
     // through the browser stand-in.
     public class AppWindowTests
     {
-        // Each App adds its handlers to AppWindow's static events, as the one app of a process
-        // does; those of the apps before are let go, so no gone bubble answers for a window.
-        public AppWindowTests()
-        {
-            foreach (string e in new[] { "NewWindow", "Changed", "Landed", "PatientAsked", "ShrinkToBubble" })
-                typeof(AppWindow).GetField(e, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        }
-
         static string OpenFull(string path) { return "{\"type\":\"openFull\",\"path\":\"" + path + "\"}"; }
 
         // Opens a window on path from the bubble's page; the window's view number.
@@ -69,7 +60,7 @@ namespace EvriTix.Bubble
                     a.Ready();
                     for (int i = 1; i <= 10; i++) Open(a, "/p" + i);
                     string newest = a.Do(() => AppWindow.All[9].Id);
-                    a.Say("{\"type\":\"win\",\"id\":\"" + newest + "\",\"act\":\"min\"}", "{\"type\":\"gulp\"}");
+                    a.Say("{\"type\":\"win\",\"id\":\"" + newest + "\",\"act\":\"min\"}", "\"type\":\"windows\"", "\"min\":true");
                     int views = WebView2.Views.Count;
                     string list = a.Say(OpenFull("/p11"), "\"type\":\"windows\"");
                     Assert.DoesNotContain("\"min\":true", list);

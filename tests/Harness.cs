@@ -183,12 +183,18 @@ namespace EvriTix.Bubble
 
         public void Dispose()
         {
-            try { Form.Invoke(new Action(() => Call(Ctx, "Shutdown"))); } catch { }
+            try { Form.Invoke(new Action(() => { Call(Ctx, "Shutdown"); Application.ExitThread(); })); } catch { }
             ui.Join(10000);
-            // The listener of an app that is gone ends at its next request.
+            // The listener of the app that is gone ends at its next request, which it can't hand on.
+            typeof(BubbleApp).GetField("form", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Ctx, null);
             SingleInstance.Send("bubble");
             AppWindow.Leaving = false;
             failed = null;
+            // Each app adds its handlers to these static events, as the one app of a process does;
+            // those of the app that is gone are let go, so it answers for nothing.
+            foreach (string e in new[] { "NewWindow", "Changed", "Landed", "PatientAsked", "ShrinkToBubble" })
+                typeof(AppWindow).GetField(e, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(WebEnv).GetField("BrowserGone", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
     }
 }
