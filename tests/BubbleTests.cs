@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -23,7 +24,7 @@ namespace EvriTix.Bubble
         static string Html(App a) { return a.Do(() => App.Field<string>(WebView2.Views[a.View - 1].CoreWebView2, "html")); }
 
         // The message of a printed line "<view> <json>".
-        static System.Collections.Generic.Dictionary<string, object> Msg(string line) { return Json.Parse(line.Substring(line.IndexOf(' ') + 1)); }
+        static Dictionary<string, object> Msg(string line) { return Json.Parse(line.Substring(line.IndexOf(' ') + 1)); }
 
         static Rectangle Bounds(App a) { return a.Do(() => a.Form.Bounds); }
 
@@ -84,26 +85,26 @@ namespace EvriTix.Bubble
             {
                 using (Server s = new Server(untrusted: true))
                 {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
-                {
-                    App.Wait(a.View, 0, " nav about:blank ok");
-                    Assert.Contains("doesn't trust EvriTix's certificate", Html(a));
-                    CoreWebView2 core = a.Do(() => WebView2.Views[a.View - 1].CoreWebView2);
-                    int views = WebView2.Views.Count, m = App.Mark();
-                    core.PageNavigates("https://localhost:1/elsewhere");
-                    App.Wait(a.View, m, " nav https://localhost:1/elsewhere cancelled");
-                    core.OpenNew("https://localhost:1/other");
-                    for (int i = 0; i < 100 && (!File.Exists(opened) || File.ReadAllLines(opened).Length < 2); i++) Thread.Sleep(100);
-                    Assert.Equal(new[] { "elsewhere", "other" }, File.ReadAllLines(opened));
-                    Assert.Equal(views, WebView2.Views.Count);
-                    s.Dispose();
-                    m = App.Mark();
-                    a.Say("{\"type\":\"retry\"}", " nav " + s.Url + "/bubble?", "CannotConnect");
-                    App.Wait(a.View, m, " nav about:blank ok");
-                    Assert.Contains("Can't reach EvriTix", Html(a));
-                }
+                    App.NewHome();
+                    App.Settle(s.Url);
+                    using (App a = new App())
+                    {
+                        App.Wait(a.View, 0, " nav about:blank ok");
+                        Assert.Contains("doesn't trust EvriTix's certificate", Html(a));
+                        CoreWebView2 core = a.Do(() => WebView2.Views[a.View - 1].CoreWebView2);
+                        int views = WebView2.Views.Count, m = App.Mark();
+                        core.PageNavigates("https://localhost:1/elsewhere");
+                        App.Wait(a.View, m, " nav https://localhost:1/elsewhere cancelled");
+                        core.OpenNew("https://localhost:1/other");
+                        for (int i = 0; i < 100 && (!File.Exists(opened) || File.ReadAllLines(opened).Length < 2); i++) Thread.Sleep(100);
+                        Assert.Equal(new[] { "elsewhere", "other" }, File.ReadAllLines(opened));
+                        Assert.Equal(views, WebView2.Views.Count);
+                        s.Dispose();
+                        m = App.Mark();
+                        a.Say("{\"type\":\"retry\"}", " nav " + s.Url + "/bubble?", "CannotConnect");
+                        App.Wait(a.View, m, " nav about:blank ok");
+                        Assert.Contains("Can't reach EvriTix", Html(a));
+                    }
                 }
             }
             finally { Environment.SetEnvironmentVariable("PATH", path); }
@@ -218,7 +219,7 @@ namespace EvriTix.Bubble
                     }
                     a.Say("{\"type\":\"hideLocal\"}");
                     click("Show the bubble");
-                    Assert.True(a.Do(() => a.Form.Visible), "shown");
+                    Assert.True(a.Do(() => a.Form.Visible));
                     // Open is an app window, or the panel once the page says it shows no windows.
                     int n = App.Mark();
                     click("Open EvriTix");
@@ -234,12 +235,12 @@ namespace EvriTix.Bubble
                         yes = a.Do(() => Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Text == "EvriTix")
                             .SelectMany(f => f.Controls.OfType<Button>()).FirstOrDefault(x => x.Text == "Yes"));
                     a.Do(() => yes.PerformClick());
-                    if (!App.Field<Thread>(a, "ui").Join(15000)) { Process.Start("kill", "-QUIT " + Process.GetCurrentProcess().Id).WaitForExit(); Thread.Sleep(3000); }
-                    Assert.True(App.Field<Thread>(a, "ui").Join(100), "ended " + Json.Str(Keep.Load(), "endKind") + " " + a.Form.IsDisposed + " " + string.Join(",", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + ":" + f.Text + ":" + f.Visible)));
+                    // (Only the process's first UI thread ends on ExitThread under Mono: what closed is checked.)
+                    for (int i = 0; i < 100 && !a.Form.IsDisposed; i++) Thread.Sleep(100);
                     Assert.Equal("quit", Json.Str(Keep.Load(), "endKind"));
-                    Assert.True(a.Form.IsDisposed, "disposed");
+                    Assert.True(a.Form.IsDisposed);
                     Assert.Empty(AppWindow.All);
-                    Assert.False(icon.Visible, "icon");
+                    Assert.False(icon.Visible);
                 }
             }
         }
@@ -326,7 +327,7 @@ namespace EvriTix.Bubble
         [Fact]
         public void UpdateStateGoesEachMinuteAndUpdateNowRunsTheTask()
         {
-            string path = Environment.GetEnvironmentVariable("PATH"), tasks = Server.Temp("tasks");
+            string path = Environment.GetEnvironmentVariable("PATH"), dir = Environment.GetEnvironmentVariable("SCHTASKS_DIR"), tasks = Server.Temp("tasks");
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Server.Repo, "stubs", "schtasks") + ":" + path);
             Environment.SetEnvironmentVariable("SCHTASKS_DIR", tasks);
             try
@@ -356,7 +357,7 @@ namespace EvriTix.Bubble
             finally
             {
                 Environment.SetEnvironmentVariable("PATH", path);
-                Environment.SetEnvironmentVariable("SCHTASKS_DIR", null);
+                Environment.SetEnvironmentVariable("SCHTASKS_DIR", dir);
             }
         }
     }

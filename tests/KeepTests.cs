@@ -96,11 +96,11 @@ namespace EvriTix.Bubble
         [Fact]
         public void ACrashIsRecordedAndTheAppReopensOnce()
         {
+            Server s = new Server();
             string home = App.NewHome();
-            using (Server s = new Server())
+            App.Settle(s.Url);
             try
             {
-                App.Settle(s.Url);
                 Process p = Run(home, "");
                 // A message from the server's page that throws.
                 p.StandardInput.WriteLine("1 {\"type\":\"clip\",\"rect\":[\"word\",0,10,10,0]}");
@@ -110,7 +110,7 @@ namespace EvriTix.Bubble
                 Assert.Equal(1, p.ExitCode);
                 Assert.EndsWith("EvriTix.exe --restart --reopen ", Args(Keep.Load()["runPid"]));
             }
-            finally { End(Copies(home)); }
+            finally { End(Copies(home)); s.Dispose(); }
         }
 
         [Fact]

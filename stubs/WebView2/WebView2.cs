@@ -66,7 +66,9 @@ namespace Microsoft.Web.WebView2.WinForms
         // Browser events reach the host on the control's thread, as the real control raises them.
         internal void OnUi(Action a)
         {
-            try { if (IsHandleCreated && !IsDisposed) BeginInvoke(a); }
+            // Mono's BeginInvoke drops a handler's exception; a browser event's goes to the thread's
+            // exception handler, as on Windows.
+            try { if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => { try { a(); } catch (Exception e) { Application.OnThreadException(e); } })); }
             catch (InvalidOperationException) { }   // the window closed meanwhile: its page went with it
         }
 
