@@ -184,7 +184,8 @@ namespace EvriTix.Bubble
         public void Dispose()
         {
             try { Form.Invoke(new Action(() => { Call(Ctx, "Shutdown"); Application.ExitThread(); })); } catch { }
-            ui.Join(10000);
+            // Mono ends only the first UI thread's loop on ExitThread; a later one is left to idle.
+            ui.Join(2000);
             // The listener of the app that is gone ends at its next request, which it can't hand on.
             typeof(BubbleApp).GetField("form", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Ctx, null);
             SingleInstance.Send("bubble");
