@@ -27,11 +27,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
+                using (App a = App.On(s))
                 {
-                    a.Ready();
                     int w = Open(a, "/desk");
                     string id = a.Do(() => AppWindow.All[0].Id);
                     // The same again brings that window back; a path off the server opens nothing.
@@ -53,11 +50,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
+                using (App a = App.On(s))
                 {
-                    a.Ready();
                     for (int i = 1; i <= 10; i++) Open(a, "/p" + i);
                     string newest = a.Do(() => AppWindow.All[9].Id);
                     a.Say("{\"type\":\"win\",\"id\":\"" + newest + "\",\"act\":\"min\"}", "\"type\":\"windows\"", "\"min\":true");
@@ -76,11 +70,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
+                using (App a = App.On(s))
                 {
-                    a.Ready();
                     int w = Open(a, "/desk");
                     int m = App.Mark();
                     // Before the page says ready, a post to it is dropped.
@@ -99,11 +90,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
+                using (App a = App.On(s))
                 {
-                    a.Ready();
                     int w = Open(a, "/desk");
                     Microsoft.Web.WebView2.Core.CoreWebView2 page = WebView2.Views[w - 1].CoreWebView2;
                     int m = App.Mark();
@@ -126,11 +114,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
+                using (App a = App.On(s))
                 {
-                    a.Ready();
                     Open(a, "/desk");
                     Open(a, "/p1");
                     // Nothing of a killed app runs at its end; Leaving keeps the saved list so.

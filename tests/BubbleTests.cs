@@ -115,11 +115,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
+                using (App a = App.On(s))
                 {
-                    a.Ready();
                     Rectangle wa = Screen.PrimaryScreen.WorkingArea;
                     // The bubble is its parts' union; its shown part (below the above strip) is centred.
                     a.Say("{\"type\":\"size\",\"w\":300,\"h\":120,\"above\":30,\"rects\":[[0,30,300,90,45],[230,0,60,40,20]]}");
@@ -155,11 +152,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
+                using (App a = App.On(s))
                 {
-                    a.Ready();
                     a.Say("{\"type\":\"onTop\",\"on\":false}");
                     Assert.False(a.Do(() => a.Form.TopMost));
                     Assert.False(Prefs.Load().OnTop);
@@ -196,11 +190,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
+                using (App a = App.On(s))
                 {
-                    a.Ready();
                     NotifyIcon icon = App.Field<NotifyIcon>(App.Field<Tray>(a.Ctx, "tray"), "icon");
                     ToolStripItemCollection items = icon.ContextMenuStrip.Items;
                     Action<string> click = text => a.Do(() => items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick());
@@ -292,11 +283,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
+                using (App a = App.On(s))
                 {
-                    a.Ready();
                     Rectangle b = Bounds(a);
                     // Something red just left of the bubble; the rect runs from there off the screen.
                     Form red = a.Do(() =>
@@ -334,11 +322,8 @@ namespace EvriTix.Bubble
             {
                 using (Server s = new Server())
                 {
-                    App.NewHome();
-                    App.Settle(s.Url);
-                    using (App a = new App())
+                    using (App a = App.On(s))
                     {
-                        a.Ready();
                         System.Windows.Forms.Timer status = App.Field<System.Windows.Forms.Timer>(a.Ctx, "status");
                         Assert.Equal(60000, status.Interval);
                         int m = App.Mark();

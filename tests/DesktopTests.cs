@@ -18,11 +18,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
+                using (App a = App.On(s))
                 {
-                    a.Ready();
                     a.Say("{\"type\":\"autostart\",\"on\":false}", "{\"type\":\"autostart\",\"on\":false}");
                     Assert.Null(RunValue());
                     a.Say("{\"type\":\"autostart\",\"on\":true}", "{\"type\":\"autostart\",\"on\":true}");
@@ -50,11 +47,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
+                using (App a = App.On(s))
                 {
-                    a.Ready();
                     Fold fold = App.Field<Fold>(a.Ctx, "fold");
                     int m = App.Mark();
                     a.Do(() => fold.Set(true));

@@ -108,6 +108,17 @@ namespace EvriTix.Bubble
             return p;
         }
 
+        // A start on a fresh settings folder, connected to the server, its page ready.
+        public static App On(Server s)
+        {
+            NewHome();
+            Settle(s.Url);
+            App a = new App();
+            try { a.Ready(); }
+            catch { a.Dispose(); throw; }
+            return a;
+        }
+
         public App(bool background = true, string ask = null, bool updated = false, bool reopen = false)
         {
             View = WebView2.Views.Count + 1;

@@ -16,11 +16,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
+                using (App a = App.On(s))
                 {
-                    a.Ready();
                     Dictionary<string, NoteForm> open = App.Field<Dictionary<string, NoteForm>>(App.Field<Notes>(a.Ctx, "notes"), "open");
                     string[] ids = { "n1", "n2", "n3", "n4", "n5", "n6", "n7" };
                     // A null and an idless entry take no slot; the seventh note is one too many.

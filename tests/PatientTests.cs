@@ -26,11 +26,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App a = new App())
+                using (App a = App.On(s))
                 {
-                    a.Ready();
                     App.Wait(a.View, 0, "\"type\":\"hello\"", "\"listening\":true", "\"apiSeen\":false");
                     PatientWatcher w = App.Field<PatientWatcher>(a.Ctx, "watcher");
 
@@ -61,11 +58,8 @@ namespace EvriTix.Bubble
             {
                 using (Server s = new Server())
                 {
-                    App.NewHome();
-                    App.Settle(s.Url);
-                    using (App a = new App())
+                    using (App a = App.On(s))
                     {
-                        a.Ready();
                         App.Wait(a.View, 0, "\"type\":\"hello\"", "\"listening\":false");
                     }
                 }

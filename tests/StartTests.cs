@@ -18,11 +18,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App app = new App())
+                using (App app = App.On(s))
                 {
-                    app.Ready();
                     int views = Microsoft.Web.WebView2.WinForms.WebView2.Views.Count, m = App.Mark();
                     // A background start finds the copy and hands it nothing.
                     Assert.Equal(0, Main("--background"));
@@ -38,11 +35,8 @@ namespace EvriTix.Bubble
         {
             using (Server s = new Server())
             {
-                App.NewHome();
-                App.Settle(s.Url);
-                using (App app = new App())
+                using (App app = App.On(s))
                 {
-                    app.Ready();
                     app.Say("{\"type\":\"mode\",\"mode\":\"tucked\"}", "\"mode\":\"tucked\"");
                     System.Drawing.Rectangle b = app.Do(() => app.Form.Bounds), wa = Screen.PrimaryScreen.WorkingArea;
                     Assert.Equal(new System.Drawing.Size(64, 64), b.Size);
