@@ -81,9 +81,8 @@ namespace EvriTix.Bubble
         static void Save(Dictionary<string, object> d)
         {
             // Written beside the target first, so a reader never sees a half-written keep.json.
-            // The folder is made here: the first start records itself before anything else has.
             string tmp = FilePath + ".tmp";
-            try { Directory.CreateDirectory(Prefs.Folder); File.WriteAllText(tmp, Json.Write(d)); }
+            try { File.WriteAllText(tmp, Json.Write(d)); }
             catch { return; }
             // The file can be held for an instant by other programs. Retry a few times, then
             // best effort - this sits on the path of signing out, so it must never strand the person.

@@ -16,9 +16,15 @@ namespace EvriTix.Bubble
         public string WinPath = "/desk";    // the page a plain open shows
         public List<string> Open = new List<string>();   // the open app windows' paths, for a reopen
 
+        // Made on first use: keep.json is written there before anything else has saved.
         public static string Folder
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EvriTix"); }
+            get
+            {
+                string f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EvriTix");
+                try { Directory.CreateDirectory(f); } catch { }
+                return f;
+            }
         }
 
         static string FilePath { get { return Path.Combine(Folder, "prefs.json"); } }
@@ -52,7 +58,6 @@ namespace EvriTix.Bubble
         {
             try
             {
-                Directory.CreateDirectory(Folder);
                 string tmp = FilePath + ".tmp";
                 File.WriteAllText(tmp, Json.Write(new Dictionary<string, object> {
                     { "server", Server }, { "onTop", OnTop }, { "x", X }, { "y", Y }, { "tucked", Tucked },
