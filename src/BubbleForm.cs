@@ -264,7 +264,7 @@ namespace EvriTix.Bubble
                     prefs.X = -1;
                     prefs.Y = -1;
                     // Re-entering the current mode relays out at the default spot.
-                    SetMode(mode == "panel" ? "panel" : "bubble");
+                    SetMode(mode);
                     prefs.Save();
                     break;
                 case "mode":

@@ -42,6 +42,9 @@ namespace EvriTix.Bubble
                     Assert.Equal(new System.Drawing.Size(64, 64), b.Size);
                     Assert.Equal(wa.Right, b.Right);
                     Assert.True(Prefs.Load().Tucked);
+                    // resetPosition re-enters the tuck; it doesn't untuck.
+                    app.Say("{\"type\":\"resetPosition\"}", "\"mode\":\"tucked\"");
+                    Assert.True(Prefs.Load().Tucked);
                 }
             }
         }

@@ -198,9 +198,16 @@ namespace Microsoft.Web.WebView2.Core
 
         // The page's part, for tests (standard input does the same through Play).
 
-        // A line "<n> <json>": view n's page posts json; held until that view has a page.
+        // A line "<n> <json>": view n's page posts json; "<n> go <address>": it follows a link;
+        // "<n> open <address>": it asks for a new window; each held until that view has a page.
+        // "browser exits": the browser's process ends.
         public static void Play(string line)
         {
+            if (line.Trim() == "browser exits")
+            {
+                BrowserExits();
+                return;
+            }
             int sp = line.IndexOf(' '), n;
             if (sp < 0 || !int.TryParse(line.Substring(0, sp), out n)) return;
             lock (waiting)
@@ -208,7 +215,13 @@ namespace Microsoft.Web.WebView2.Core
                 View v = null;
                 lock (View.Views) if (n >= 1 && n <= View.Views.Count) v = View.Views[n - 1];
                 if (v == null || v.CoreWebView2 == null || !v.CoreWebView2.hasPage) waiting.Add(line);
-                else v.CoreWebView2.PageSays(line.Substring(sp + 1));
+                else
+                {
+                    string rest = line.Substring(sp + 1);
+                    if (rest.StartsWith("go ")) v.CoreWebView2.PageNavigates(rest.Substring(3).Trim());
+                    else if (rest.StartsWith("open ")) v.CoreWebView2.OpenNew(rest.Substring(5).Trim());
+                    else v.CoreWebView2.PageSays(rest);
+                }
             }
         }
 

@@ -78,7 +78,7 @@ namespace Microsoft.Web.WebView2.WinForms
             base.OnPaint(e);
             using (var b = new SolidBrush(DefaultBackgroundColor)) e.Graphics.FillRectangle(b, ClientRectangle);
             string text = "view " + Number + "\n" + (CoreWebView2 == null ? "" : CoreWebView2.Source);
-            TextRenderer.DrawText(e.Graphics, text, Font, ClientRectangle, Color.Black, TextFormatFlags.WordBreak);
+            TextRenderer.DrawText(e.Graphics, text, Font, ClientRectangle, Color.Black, TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
         }
     }
 }
