@@ -97,7 +97,8 @@ namespace EvriTix.Bubble
                         App.Wait(a.View, m, " nav https://localhost:1/elsewhere cancelled");
                         core.OpenNew("https://localhost:1/other");
                         for (int i = 0; i < 100 && (!File.Exists(opened) || File.ReadAllLines(opened).Length < 2); i++) Thread.Sleep(100);
-                        Assert.Equal(new[] { "elsewhere", "other" }, File.ReadAllLines(opened));
+                        // The two "browsers" run at once: either may write first.
+                        Assert.Equal(new[] { "elsewhere", "other" }, File.ReadAllLines(opened).OrderBy(l => l));
                         Assert.Equal(views, WebView2.Views.Count);
                         s.Dispose();
                         m = App.Mark();
