@@ -45,11 +45,12 @@ class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         path = self.path.split("?")[0]
         s = settings(self.server.state)
-        try:
-            with open(s["installer"], "rb") as f:
-                data = f.read()
-        except OSError:
-            data = None   # no installer: the app's check then says the server has none
+        if path in ("/api/bubble/app", "/bubble/download"):
+            try:
+                with open(s["installer"], "rb") as f:
+                    data = f.read()
+            except OSError:
+                data = None   # no installer: the app's check then says the server has none
         if path == "/api/bubble/app":
             self.json({"version": s["version"], "sig": s["sig"], "size": len(data or b""),
                        "sha256": hashlib.sha256(data).hexdigest() if data is not None else ""})
