@@ -528,6 +528,7 @@ namespace EvriTix.Bubble
 
         // Where the bubble's visible part sits on the screen.
         private Rectangle bubbleAt;
+        private bool panelLaid;   // the bounds now set are the panel's
 
         private void ApplyGeometry()
         {
@@ -582,8 +583,8 @@ namespace EvriTix.Bubble
                     bool right = prefs.X + W / 2 >= wa.Left + wa.Width / 2;
                     // On the right half a shown bubble keeps its right edge where it is, so a
                     // width change from the page grows it to the left instead of pushing it off
-                    // screen.
-                    int keep = right && Visible && Bounds.Width > 0 && Bounds.Right > 0 ? Bounds.Right - W : prefs.X;
+                    // screen; coming back from the panel, the panel's edge is no bubble's.
+                    int keep = right && Visible && !panelLaid && Bounds.Width > 0 && Bounds.Right > 0 ? Bounds.Right - W : prefs.X;
                     x = keep;
                     // The saved Y is the top of the visible part, so the window starts the above
                     // strip higher.
@@ -605,6 +606,7 @@ namespace EvriTix.Bubble
             // Bounds must be set before the region is built, since every region is in coordinates
             // of the new size.
             Bounds = wanted;
+            panelLaid = mode == "panel";
             // Corner diameter in pixels: 22 dip for the panel, 26 for the bubble.
             int r2 = (int)((mode == "panel" ? 22 : mode == "tucked" ? 32 : 26) * k);
 

@@ -88,7 +88,7 @@ namespace EvriTix.Bubble {
         using (var bmp = new Bitmap(size.Width, size.Height)) {
           using (var g = Graphics.FromImage(bmp)) {
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            g.DrawIcon(new Icon(BaseIcon, size), new Rectangle(Point.Empty, size));
+            using (var ico = new Icon(BaseIcon, size)) g.DrawIcon(ico, new Rectangle(Point.Empty, size));
             // At the usual 16-pixel small icon this gives a 7-pixel dot; the floor of 6 keeps it
             // visible on smaller sizes.
             int dot = Math.Max(6, size.Width / 2 - 1);

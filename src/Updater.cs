@@ -330,11 +330,12 @@ namespace EvriTix.Bubble {
                 if (re != null) { re["at"] = Now(); Save(true); }
                 var ids = new List<int>();
                 foreach (var s in (list ?? "").Split(',')) if (int.TryParse(s, out var id) && id > 0) ids.Add(id);
+                int people = ids.Count;
                 var why = StartFor(exe, ids);
                 // Sessions still without the app are written to the relaunch record, so a later
                 // check retries them.
                 if (why != "") { Fresh(Relaunch, string.Join(",", ids)); }
-                if (re != null) { re["people"] = ids.Count; re["end"] = Now(); re["ok"] = why == ""; if (why != "") re["why"] = why;
+                if (re != null) { re["people"] = people; re["end"] = Now(); re["ok"] = why == ""; if (why != "") re["why"] = why;
                     // "next" tells the report when the task will next run, which is when the
                     // relaunch will be tried again.
                     if (why != "") { var next = NextCheck(); if (next > 0) re["next"] = next; }

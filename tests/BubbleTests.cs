@@ -165,6 +165,13 @@ namespace EvriTix.Bubble
                     a.Do(() => { prefs.X = 100; prefs.Y = 200; prefs.Save(); });
                     a.Say("{\"type\":\"show\"}");
                     Assert.Equal(new Point(100, 200), a.Do(() => a.Form.Location));
+                    // A spot on the right half is where the bubble comes back to from the panel.
+                    int x = Screen.PrimaryScreen.WorkingArea.Right - 600;
+                    a.Do(() => { prefs.X = x; prefs.Save(); });
+                    a.Say("{\"type\":\"show\"}");
+                    a.Say("{\"type\":\"mode\",\"mode\":\"panel\"}", "\"mode\":\"panel\"");
+                    a.Say("{\"type\":\"mode\",\"mode\":\"bubble\"}", "\"mode\":\"bubble\"");
+                    Assert.Equal(new Point(x, 200), a.Do(() => a.Form.Location));
                     a.Say("{\"type\":\"resetPosition\"}", "\"side\":\"right\"");
                     Assert.Equal(home, Bounds(a));
                     Assert.Equal(-1, Prefs.Load().X);
