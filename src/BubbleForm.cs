@@ -52,8 +52,6 @@ namespace EvriTix.Bubble
         private int PanelWidth = 470, ListWidth = 482;   // dip
         private DateTime downloadAt = DateTime.MinValue;
 
-        private bool FullW { get { return fixedW; } }
-
         [DllImport("user32.dll")] private static extern bool RedrawWindow(IntPtr h, IntPtr r, IntPtr rgn, uint flags);
         [DllImport("user32.dll")] private static extern bool ReleaseCapture();
         [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, IntPtr l);
@@ -116,7 +114,6 @@ namespace EvriTix.Bubble
         /// <summary>Create the webview and open the bubble page.</summary>
         public async void Start()
         {
-            CoreWebView2 cwv;
             try { await web.EnsureCoreWebView2Async(await WebEnv.Get()); }
             catch (Exception)
             {
@@ -128,13 +125,13 @@ namespace EvriTix.Bubble
                 return;
             }
 
-            cwv = web.CoreWebView2;
+            CoreWebView2 cwv = web.CoreWebView2;
             WebEnv.Lock(cwv);
             cwv.WebMessageReceived += OnMessage;
             // New windows never open inside the app; their address goes to the browser.
             cwv.NewWindowRequested += (s, e) => { e.Handled = true; OpenExternal(e.Uri); };
             cwv.NavigationStarting += OnNavigating;
-            cwv.DownloadStarting += (s2, a2) => { downloadAt = DateTime.UtcNow; };
+            cwv.DownloadStarting += (s, e) => { downloadAt = DateTime.UtcNow; };
             cwv.NavigationCompleted += OnNavigated;
             cwv.ServerCertificateErrorDetected += (s, e) => {
                 // A certificate error is never overridden; the local error page replaces it.
@@ -344,7 +341,7 @@ namespace EvriTix.Bubble
 
         private void TellFullW()
         {
-            Post(new Dictionary<string, object> { ["type"] = "fullW", ["on"] = FullW });
+            Post(new Dictionary<string, object> { ["type"] = "fullW", ["on"] = fixedW });
         }
 
         /// <summary>Whether the page has announced readiness since the last navigation.</summary>
@@ -362,7 +359,7 @@ namespace EvriTix.Bubble
         {
             get
             {
-                if (!FullW || mode != "panel") return Bounds;
+                if (!fixedW || mode != "panel") return Bounds;
                 float k = Dpi96;
                 int w = (int)((PanelWidth + (wide ? ListWidth : 0)) * k);
 
@@ -395,8 +392,8 @@ namespace EvriTix.Bubble
             // empty string and null got.
             if (r == null || r.Length < 4 || r[2] < 8 || r[3] < 8) return "";
             float k = Dpi96;
-            var g = new Rectangle(Left + (int)(r[0] * k), Top + (int)(r[1] * k), (int)(r[2] * k), (int)(r[3] * k));
-            var screen = Rectangle.Intersect(g, SystemInformation.VirtualScreen);
+            var asked = new Rectangle(Left + (int)(r[0] * k), Top + (int)(r[1] * k), (int)(r[2] * k), (int)(r[3] * k));
+            var screen = Rectangle.Intersect(asked, SystemInformation.VirtualScreen);
             if (screen.Width < 8 || screen.Height < 8) return "";
             try
             {
@@ -453,7 +450,7 @@ namespace EvriTix.Bubble
         /// <summary>Whether the window sits on the right half of its work area.</summary>
         public bool OnRight
         {
-            get { Rectangle wa = WorkArea(); return RightOf(wa); }
+            get { return RightOf(WorkArea()); }
         }
 
         public void ShowBubble()
@@ -505,10 +502,8 @@ namespace EvriTix.Bubble
         private void PostMode()
         {
             if (!ready) return;
-            Rectangle wa = WorkArea();
-            bool right = RightOf(wa);
             Post(new Dictionary<string, object> {
-                ["type"] = "mode", ["mode"] = mode, ["side"] = right ? "right" : "left",
+                ["type"] = "mode", ["mode"] = mode, ["side"] = RightOf(WorkArea()) ? "right" : "left",
             });
         }
 
@@ -546,7 +541,7 @@ namespace EvriTix.Bubble
                 // overrides the cap to exactly the work area minus the margins.
                 W = Math.Min(W, wa.Width - 2 * margin);
                 // A fixed-width page takes the whole width of the work area.
-                if (FullW) W = wa.Width - 2 * margin;
+                if (fixedW) W = wa.Width - 2 * margin;
                 bool right = RightOf(wa);
                 int x = right ? wa.Right - W - margin : wa.Left + margin;
                 int maxH = wa.Height - 2 * margin;
@@ -584,8 +579,7 @@ namespace EvriTix.Bubble
                     // On the right half a shown bubble keeps its right edge where it is, so a
                     // width change from the page grows it to the left instead of pushing it off
                     // screen; coming back from the panel, the panel's edge is no bubble's.
-                    int keep = right && Visible && !panelLaid && Bounds.Width > 0 && Bounds.Right > 0 ? Bounds.Right - W : prefs.X;
-                    x = keep;
+                    x = right && Visible && !panelLaid && Bounds.Width > 0 && Bounds.Right > 0 ? Bounds.Right - W : prefs.X;
                     // The saved Y is the top of the visible part, so the window starts the above
                     // strip higher.
                     y = prefs.Y - above;
@@ -608,7 +602,7 @@ namespace EvriTix.Bubble
             Bounds = wanted;
             panelLaid = mode == "panel";
             // Corner diameter in pixels: 22 dip for the panel, 26 for the bubble.
-            int r2 = (int)((mode == "panel" ? 22 : mode == "tucked" ? 32 : 26) * k);
+            int corner = (int)((mode == "panel" ? 22 : mode == "tucked" ? 32 : 26) * k);
 
             // Apply the shape AFTER setting Bounds, and to the new size.
             var oldShape = Region;
@@ -623,20 +617,20 @@ namespace EvriTix.Bubble
             if (mode != "panel" || clipDip == null)
             {
                 // A frosted panel has no region; the system draws its rounded backdrop.
-                if (Frosted && !FullW) Region = null;                       // DWM draws the frosted panel
-                else if (mode == "panel" && (wide || FullW)) {
+                if (Frosted && !fixedW) Region = null;                       // DWM draws the frosted panel
+                else if (mode == "panel" && (wide || fixedW)) {
                     // the panel and the list as separate rounded parts
                     bool right = RightOf(wa);
                     // The list part is 12 dip narrower than ListWidth, and with a fixed-width page
                     // sits 12 dip from the panel.
                     int list = wide ? (int)((ListWidth - 12) * k) : 0, content = (int)(PanelWidth * k), gap = (int)(12 * k);
-                    var shm = new List<Rectangle> { new Rectangle(right ? wanted.Width - content : 0, 0, content, wanted.Height) };
+                    var parts = new List<Rectangle> { new Rectangle(right ? wanted.Width - content : 0, 0, content, wanted.Height) };
                     // With a fixed-width page the list sits beside the panel on the inner side;
                     // otherwise it takes the window's far end opposite the panel.
-                    if (list > 0) shm.Add(FullW ? new Rectangle(right ? wanted.Width - content - gap - list : content + gap, 0, list, wanted.Height)
+                    if (list > 0) parts.Add(fixedW ? new Rectangle(right ? wanted.Width - content - gap - list : content + gap, 0, list, wanted.Height)
                                                 : new Rectangle(right ? 0 : wanted.Width - list, 0, list, wanted.Height));
                     var merged = new Region(Rectangle.Empty);
-                    foreach (Rectangle r in shm) { IntPtr h0 = CreateRoundRectRgn(r.Left, r.Top, r.Right + 1, r.Bottom + 1, r2, r2); Region p = Region.FromHrgn(h0); try { merged.Union(p); } finally { p.Dispose(); } DeleteObject(h0); }
+                    foreach (Rectangle r in parts) { IntPtr h = CreateRoundRectRgn(r.Left, r.Top, r.Right + 1, r.Bottom + 1, corner, corner); Region p = Region.FromHrgn(h); try { merged.Union(p); } finally { p.Dispose(); } DeleteObject(h); }
                     Region = merged;
                 }
                 else if (mode != "panel" && shapeDip != null && shapeDip.Length > 0)
@@ -656,7 +650,7 @@ namespace EvriTix.Bubble
                 }
                 else
                 {
-                    IntPtr h = CreateRoundRectRgn(0, 0, wanted.Width + 1, wanted.Height + 1, r2, r2);
+                    IntPtr h = CreateRoundRectRgn(0, 0, wanted.Width + 1, wanted.Height + 1, corner, corner);
                     // Region.FromHrgn copies the handle's region, so the handle is deleted right
                     // after.
                     Region = Region.FromHrgn(h);
@@ -666,9 +660,9 @@ namespace EvriTix.Bubble
             // While hidden the window keeps its bounds but shows no pixels; the computed shape is
             // thrown away and rebuilt by EndHidden.
             if (hidden) {
-                Region alpha = Region; Region = new Region(Rectangle.Empty);
+                Region computed = Region; Region = new Region(Rectangle.Empty);
                 // Not disposed when it is still the old region, which is disposed just below.
-                if (alpha != null && alpha != oldShape) alpha.Dispose();
+                if (computed != null && computed != oldShape) computed.Dispose();
             }
             if (oldShape != null) oldShape.Dispose();
             // A pending clip is applied to the bounds just set.
@@ -684,7 +678,7 @@ namespace EvriTix.Bubble
             hidden = true;
             // At most 150 ms blank: the timer ends the hidden pass if the page never sends
             // "painted".
-            if (hiddenTimer == null) { hiddenTimer = new Timer { Interval = 150 }; hiddenTimer.Tick += (s2,e2)=>{ EndHidden(); }; }
+            if (hiddenTimer == null) { hiddenTimer = new Timer { Interval = 150 }; hiddenTimer.Tick += (s, e) =>{ EndHidden(); }; }
             // Restarting lets a second switch within the window extend the wait rather than stack
             // a second timer.
             hiddenTimer.Stop(); hiddenTimer.Start();
