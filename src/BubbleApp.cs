@@ -148,7 +148,7 @@ namespace EvriTix.Bubble
             // queued send runs, and nothing is queued before the form has a handle.
             if (listQueued || !form.IsHandleCreated) return;
             listQueued = true;
-            form.BeginInvoke(new System.Action(delegate
+            form.BeginInvoke(new Action(delegate
             {
                 listQueued = false;
                 SendWindows();
@@ -249,7 +249,7 @@ namespace EvriTix.Bubble
                 {
                     ProcessStartInfo si = new ProcessStartInfo(
                         Path.Combine(Environment.SystemDirectory, "schtasks.exe"),
-                        "/Run /TN \"EvriTix app updates\"") { UseShellExecute = false, CreateNoWindow = true };
+                        "/Run /TN \"" + Updater.TaskName + "\"") { UseShellExecute = false, CreateNoWindow = true };
                     using (Process p = Process.Start(si))
                     {
                         // A task that doesn't exit within 20 seconds or exits nonzero counts as
@@ -263,7 +263,7 @@ namespace EvriTix.Bubble
                     err = "this computer didn't let the app start its update (it still updates within half an hour)";
                 }
                 // Back on the window's thread: everything in this method touches the form.
-                try { form.BeginInvoke(new System.Action(delegate { nowError = err; SendUpdate(); })); } catch { }
+                try { form.BeginInvoke(new Action(delegate { nowError = err; SendUpdate(); })); } catch { }
             });
         }
 
@@ -285,7 +285,7 @@ namespace EvriTix.Bubble
                     form.Post(new Dictionary<string, object> {
                         { "type", "hello" }, { "pc", Environment.MachineName }, { "version", Version.Text },
                         { "autostart", AutoStart.On }, { "listening", watcher.Listening },
-                        { "onTop", prefs.OnTop }, { "apiSeen", watcher.ApiSeen }, { "eventUrl", "http://127.0.0.1:30230/od-event" },
+                        { "onTop", prefs.OnTop }, { "apiSeen", watcher.ApiSeen }, { "eventUrl", PatientWatcher.Url },
                         { "reopened", reopened }
                     });
                     SendPatient();
@@ -349,16 +349,15 @@ namespace EvriTix.Bubble
                     break;
                 case "frostAsk":
                 {
-                    string backdrop;
                     int[] at;
                     // The rect may have negative values; at is null when nothing usable lies
                     // behind it, and then the reply carries no rect.
-                    backdrop = form.Behind(BubbleForm.SignedRect(m, "rect"), out at);
-                    Dictionary<string, object> gifts = new Dictionary<string, object> {
+                    string backdrop = form.Behind(BubbleForm.SignedRect(m, "rect"), out at);
+                    Dictionary<string, object> reply = new Dictionary<string, object> {
                         { "type", "frost" }, { "id", Json.Int(m, "id", 0) }, { "src", backdrop }
                     };
-                    if (at != null) gifts["rect"] = at;
-                    form.Post(gifts);
+                    if (at != null) reply["rect"] = at;
+                    form.Post(reply);
                     break;
                 }
                 case "winThumbs":
@@ -463,7 +462,7 @@ namespace EvriTix.Bubble
             SingleInstance.Listen(delegate (string what)
             {
                 // Requests from another copy arrive off the window's thread and are run on it.
-                form.BeginInvoke(new System.Action(delegate
+                form.BeginInvoke(new Action(delegate
                 {
                     // In panel mode a window request opens the panel instead, through the last
                     // else.
@@ -488,7 +487,7 @@ namespace EvriTix.Bubble
             // Must be on the window's own thread.
             WebEnv.BrowserGone += why =>
             {
-                try { form.BeginInvoke(new System.Action(delegate
+                try { form.BeginInvoke(new Action(delegate
                 {
                     if (leaving) return;
                     Keep.Ending("webview", why);

@@ -12,7 +12,7 @@ namespace EvriTix.Bubble
     // chart opens or closes; an empty patNum means no chart is open.
     internal class PatientWatcher : IDisposable
     {
-        const string Url = "http://127.0.0.1:30230/od-event";   // the eventUrl the page is told
+        public const string Url = "http://127.0.0.1:30230/od-event";   // the eventUrl the page is told
         public string Source { get { return Url; } }
         public event Action Changed;
         public PatientInfo Current { get { return current; } }
