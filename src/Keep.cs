@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 namespace EvriTix.Bubble
 {
-    /// <summary>App keep open (4.5.0). A small watcher PROCESS, not a second copy of the app: it runs at
+    /// <summary>App keep open. A small watcher PROCESS, not a second copy of the app: it runs at
     /// sign-in and every two minutes, and if the app has closed without its person pressing Quit it
     /// opens it again. Normal operation puts nothing extra on the work computer - one
     /// two-minute scheduled task and one JSON file under %AppData%.</summary>
@@ -107,7 +107,7 @@ namespace EvriTix.Bubble
             try { File.Delete(tmp); } catch { }
         }
 
-        static long L(Dictionary<string, object> d, string k)
+        static long Long(Dictionary<string, object> d, string k)
         {
             object v;
             // Missing, null or unconvertible values all read as 0, which callers treat as never or
@@ -150,7 +150,7 @@ namespace EvriTix.Bubble
                 Dictionary<string, object> x = o as Dictionary<string, object>;
                 // Entries that cannot be read, and entries older than 7 days (604800000 ms), are
                 // dropped here.
-                if (x != null && Now() - L(x, "at") < 7 * 24 * 3600000L) keep.Add(x);
+                if (x != null && Now() - Long(x, "at") < 7 * 24 * 3600000L) keep.Add(x);
             }
             while (keep.Count > 40) keep.RemoveAt(0);
             d["events"] = keep;
@@ -165,21 +165,21 @@ namespace EvriTix.Bubble
             long now = Now();
             Edit(d =>
             {
-                long oldPid = L(d, "runPid");
-                long oldStart = L(d, "runStart");
+                long oldPid = Long(d, "runPid");
+                long oldStart = Long(d, "runStart");
                 string ended = Json.Str(d, "endKind");
                 string why = Json.Str(d, "endWhy");
                 // Records the previous run's end only when that run was another process and this
                 // start is not an update. A mode change ("mode") is also skipped.
                 if (oldPid > 0 && oldPid != pid && !updated && ended != "mode")
                 {
-                    long endAt = L(d, "endAt");
+                    long endAt = Long(d, "endAt");
                     // No recorded end means the last thing known is its last Alive beat. A Windows
                     // log entry then upgrades it to a crash.
                     if (ended == "")
                     {
                         ended = "unknown";
-                        endAt = Math.Max(oldStart, L(d, "aliveAt"));
+                        endAt = Math.Max(oldStart, Long(d, "aliveAt"));
                         string clue = Clue(oldStart);
                         if (clue != "") { ended = "crash"; why = clue; }
                     }
@@ -226,13 +226,13 @@ namespace EvriTix.Bubble
         {
             Edit(d =>
             {
-                long runStart = L(d, "runStart");
+                long runStart = Long(d, "runStart");
                 foreach (object o in List(d, "events"))
                 {
                     Dictionary<string, object> x = o as Dictionary<string, object>;
                     // Matches the events written by Started for this run, whose back equals
                     // runStart.
-                    if (x != null && L(x, "back") == runStart) x["windows"] = n;
+                    if (x != null && Long(x, "back") == runStart) x["windows"] = n;
                 }
                 return true;
             });
@@ -327,7 +327,7 @@ namespace EvriTix.Bubble
                 string kind = Json.Str(x, "kind");
                 // Only self-caused closes count. Quit, sign-out and gaveup never move the app
                 // towards giving up.
-                if ((kind == "crash" || kind == "webview" || kind == "unknown") && now - L(x, "at") < LoopMs) n++;
+                if ((kind == "crash" || kind == "webview" || kind == "unknown") && now - Long(x, "at") < LoopMs) n++;
             }
             return n;
         }
@@ -417,12 +417,10 @@ namespace EvriTix.Bubble
                         {
                             // The exception class (qualified - trim to the short name) and the
                             // method that threw it.
-                            string exc = Between(msg, "Exception Info:", "\n");
-                            string where = Between(msg, "   at ", "(");
-                            string c = exc.Trim();
+                            string c = Between(msg, "Exception Info:", "\n").Trim();
                             int dot = c.LastIndexOf('.');
                             if (dot >= 0) c = c.Substring(dot + 1);
-                            string w = where.Trim();
+                            string w = Between(msg, "   at ", "(").Trim();
                             string[] parts = w.Split('.');
                             // Keeps the last two dotted parts, so N.C.M gives "C.M".
                             if (parts.Length >= 2) w = parts[parts.Length - 2] + "." + parts[parts.Length - 1];
@@ -470,10 +468,10 @@ namespace EvriTix.Bubble
                 if (Process.GetProcessesByName("EvriTix-App-Setup").Length > 0 || Process.GetProcessesByName("EvriTix-Update").Length > 0) return 0;
 
                 Dictionary<string, object> d = Load();
-                if (L(d, "runPid") == 0) return 0;      // this computer has never run the app
+                if (Long(d, "runPid") == 0) return 0;      // this computer has never run the app
                 if (d.ContainsKey("reopen") && !Json.Bool(d, "reopen")) return 0;
                 // After a give-up, only a start by the person (through Started) resets gaveUpAt.
-                if (L(d, "gaveUpAt") > 0) return 0;
+                if (Long(d, "gaveUpAt") > 0) return 0;
                 long now = Now();
                 long signed = SignedInAt();
                 if (signed > 0 && now - signed < 90000) return 0;   // let the sign-in settle itself
@@ -481,7 +479,7 @@ namespace EvriTix.Bubble
                 string endKind = Json.Str(d, "endKind");
                 if (endKind == "quit")
                 {
-                    long endAt = L(d, "endAt");
+                    long endAt = Long(d, "endAt");
                     DateTime last = LastDue(Json.Str(d, "at"), DateTime.Now);
                     bool pastDaily = last != DateTime.MinValue && Ms(last) > endAt;
                     // After a quit, stay quiet unless the daily time has passed or someone signed in since.
@@ -508,8 +506,8 @@ namespace EvriTix.Bubble
         static bool EndFrozen()
         {
             Dictionary<string, object> d = Load();
-            long pid = L(d, "runPid");
-            long alive = L(d, "aliveAt");
+            long pid = Long(d, "runPid");
+            long alive = Long(d, "aliveAt");
             long now = Now();
             // A beat older than FrozenMs is needed before the window is even checked.
             if (pid <= 0 || alive <= 0 || now - alive < FrozenMs) return false;
@@ -533,7 +531,7 @@ namespace EvriTix.Bubble
                 Edit(x =>
                 {
                     // If the app restarted while we checked, the new run is not marked crashed.
-                    if (L(x, "runPid") != pid) return false;
+                    if (Long(x, "runPid") != pid) return false;
                     // The end time is the last beat, not now, so the record shows when it actually
                     // stopped.
                     x["endKind"] = "crash"; x["endWhy"] = "It stopped answering"; x["endAt"] = alive; x["endWho"] = "";
@@ -574,7 +572,7 @@ namespace EvriTix.Bubble
             {
                 // Only the first give-up is recorded. A repeat neither adds an event nor resets
                 // the time.
-                if (L(x, "gaveUpAt") > 0) return false;
+                if (Long(x, "gaveUpAt") > 0) return false;
                 x["gaveUpAt"] = now;
                 Add(x, "gaveup", now, "", 0, "");
                 return true;
@@ -596,8 +594,7 @@ namespace EvriTix.Bubble
                 string key = Updater.ReportKey();
                 ArrayList pending = Pending();
                 if (key == "" || pending.Count == 0) return;
-                // The cast is needed because .NET 4.5 has no enum members for TLS 1.2/1.3.
-                ServicePointManager.SecurityProtocol = (SecurityProtocolType)15360;   // Tls12|Tls13
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
                 string body = Json.Write(new Dictionary<string, object> { { "pc", Environment.MachineName }, { "key", key }, { "closes", pending } });
                 string text;
                 using (WebClient c = new WebClient())

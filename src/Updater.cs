@@ -39,11 +39,11 @@ namespace EvriTix.Bubble {
                 // The task already carries this entry, so the descriptor is left as it is and the
                 // call still counts as done.
                 if (sddl.Contains(RunAce)) return 0;
-                var dacl = sddl.IndexOf("S:", StringComparison.Ordinal);
+                var sacl = sddl.IndexOf("S:", StringComparison.Ordinal);
                 // The new entry goes in before any "S:" part, so it lands in the access list
                 // rather than after the audit list. With no "S:", it is appended at the end. For
                 // example, "O:BAD:(A;;FA;;;SY)S:(AU;;;;;WD)" gets it inserted just before "S:".
-                Call(task, "SetSecurityDescriptor", dacl < 0 ? sddl + RunAce : sddl.Insert(dacl, RunAce), 0);
+                Call(task, "SetSecurityDescriptor", sacl < 0 ? sddl + RunAce : sddl.Insert(sacl, RunAce), 0);
                 return 0;
             } catch { return 1; }
         }
@@ -603,15 +603,15 @@ namespace EvriTix.Bubble {
                 Dictionary<string, object> r;
                 using (var wc = new Client(10000)) { wc.Headers[HttpRequestHeader.ContentType] = "application/json"; r = Json.Parse(wc.UploadString(address + "/api/bubble/updater-ping", body)); }
                 if (version != "" || r == null || !r.ContainsKey("updateNow")) return false;
-                long now = 0, seen = 0;
-                try { now = Convert.ToInt64(r["updateNow"]); } catch { }
+                long updateNow = 0, seen = 0;
+                try { updateNow = Convert.ToInt64(r["updateNow"]); } catch { }
                 long.TryParse(Readable(PingSeen).Trim(), out seen);
                 // 0 or an updateNow already stored in PingSeen means nothing new is being asked
                 // for.
-                if (now <= 0 || now == seen) return false;
+                if (updateNow <= 0 || updateNow == seen) return false;
                 // Record it before anything that could fail, so the same request isn't acted on twice.
                 if (IsLink(Root) || IsLink(StatusDir) || IsLink(PingSeen)) return false;
-                Fresh(PingSeen, now.ToString());
+                Fresh(PingSeen, updateNow.ToString());
                 foreach (var p in Process.GetProcessesByName("EvriTix")) {
                     // A request while someone has the app open is still marked as seen, so it is
                     // not acted on later.
