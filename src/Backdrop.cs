@@ -22,22 +22,22 @@ namespace EvriTix.Bubble
         const int LightTint = unchecked((int)0x66F6F9F9);
         const int DarkTint = unchecked((int)0x8C1E1A18);
 
-        [DllImport("user32.dll", EntryPoint = "SetWindowCompositionAttribute")]
+        [DllImport("user32.dll")]
         static extern int SetWindowCompositionAttribute(IntPtr h, ref CompositionData d);
 
-        [DllImport("dwmapi.dll", EntryPoint = "DwmEnableBlurBehindWindow")]
+        [DllImport("dwmapi.dll")]
         static extern int DwmEnableBlurBehindWindow(IntPtr h, ref BlurBehind b);
 
-        [DllImport("dwmapi.dll", EntryPoint = "DwmIsCompositionEnabled")]
+        [DllImport("dwmapi.dll")]
         static extern int DwmIsCompositionEnabled(out bool on);
 
-        [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
+        [DllImport("dwmapi.dll")]
         static extern int DwmSetWindowAttribute(IntPtr h, int attr, ref int value, int size);
 
-        [DllImport("gdi32.dll", EntryPoint = "CreateRectRgn")]
+        [DllImport("gdi32.dll")]
         static extern IntPtr CreateRectRgn(int l, int t, int r, int b);
 
-        [DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
+        [DllImport("gdi32.dll")]
         static extern bool DeleteObject(IntPtr h);
 
         [StructLayout(LayoutKind.Sequential)]

@@ -24,11 +24,11 @@ namespace EvriTix.Bubble {
       menu.Items.Add(new ToolStripMenuItem("Open EvriTix",
         null, (_, __) => Fire(OpenApp)) { Font = new Font(menu.Font, FontStyle.Bold) });
       menu.Items.Add("Show the bubble", null, (_, __) => Fire(ShowBubble));
-      menu.Items.Add("Bubble settings", null, (_, __) => FireA("settings"));
+      menu.Items.Add("Bubble settings", null, (_, __) => FireAction("settings"));
       pause = new ToolStripMenuItem("Pause cards for 15 minutes",
-                                    null, (_, __) => FireA(paused ? "resume" : "pause"));
+                                    null, (_, __) => FireAction(paused ? "resume" : "pause"));
       menu.Items.Add(pause);
-      menu.Items.Add("Sign out", null, (_, __) => FireA("signout"));
+      menu.Items.Add("Sign out", null, (_, __) => FireAction("signout"));
       menu.Items.Add(new ToolStripSeparator());
       menu.Items.Add("Quit EvriTix", null, (_, __) => Fire(Quit));
 
@@ -52,7 +52,7 @@ namespace EvriTix.Bubble {
     /// The handler is copied first so a subscriber leaving between the check and the call cannot
     /// cause a null call.
     /// </summary>
-    private void FireA(string name) { var a = TrayAction; if (a != null) a(name); }
+    private void FireAction(string name) { var a = TrayAction; if (a != null) a(name); }
 
     public void SetPaused(bool on) {
       paused = on;
@@ -116,7 +116,7 @@ namespace EvriTix.Bubble {
       icon.Text = badge > 0 ? "EvriTix · " + badge + " waiting" : "EvriTix";
     }
 
-    [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
+    [DllImport("user32.dll")]
     private static extern bool DestroyIcon(IntPtr h);
 
     // The multi-resolution icon, loaded at its largest size. Every surface that
