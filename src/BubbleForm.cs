@@ -628,7 +628,7 @@ namespace EvriTix.Bubble
                     // With a fixed-width page the list sits beside the panel on the inner side;
                     // otherwise it takes the window's far end opposite the panel.
                     if (list > 0) parts.Add(fixedW ? new Rectangle(right ? wanted.Width - content - gap - list : content + gap, 0, list, wanted.Height)
-                                                : new Rectangle(right ? 0 : wanted.Width - list, 0, list, wanted.Height));
+                                                   : new Rectangle(right ? 0 : wanted.Width - list, 0, list, wanted.Height));
                     var merged = new Region(Rectangle.Empty);
                     foreach (Rectangle r in parts) { IntPtr h = CreateRoundRectRgn(r.Left, r.Top, r.Right + 1, r.Bottom + 1, corner, corner); Region p = Region.FromHrgn(h); try { merged.Union(p); } finally { p.Dispose(); } DeleteObject(h); }
                     Region = merged;
@@ -678,7 +678,7 @@ namespace EvriTix.Bubble
             hidden = true;
             // At most 150 ms blank: the timer ends the hidden pass if the page never sends
             // "painted".
-            if (hiddenTimer == null) { hiddenTimer = new Timer { Interval = 150 }; hiddenTimer.Tick += (s, e) =>{ EndHidden(); }; }
+            if (hiddenTimer == null) { hiddenTimer = new Timer { Interval = 150 }; hiddenTimer.Tick += (s, e) => { EndHidden(); }; }
             // Restarting lets a second switch within the window extend the wait rather than stack
             // a second timer.
             hiddenTimer.Stop(); hiddenTimer.Start();
